@@ -409,9 +409,8 @@ namespace ConnectorWFMV3
 
             if (!api_response.IsSuccessStatusCode)
             {
-                // StatusCode.ToString() gives the enum name, not the numeric text, so this
-                // comparison depends on how that name renders.
-                if (api_response.StatusCode.ToString().Equals(API_LIMIT_EXCEEDED_ERROR_CODE))
+                // The numeric status code is compared, as StatusCode.ToString() gives the enum name.
+                if (((int)api_response.StatusCode).ToString().Equals(API_LIMIT_EXCEEDED_ERROR_CODE))
                 {
                     _logger.LogMessage(string.Format("Unable to call WorkflowMax API {0}{1} , error status code returned: {2} ({3})", base_url, service_name,
                         api_response.StatusCode, api_response.ReasonPhrase), LogLevel.Error);
@@ -459,7 +458,7 @@ namespace ConnectorWFMV3
                     HttpResponseMessage api_response = request_task.Result;
                     if (!api_response.IsSuccessStatusCode)
                     {
-                        if (api_response.StatusCode.ToString().Equals(API_LIMIT_EXCEEDED_ERROR_CODE))
+                        if (((int)api_response.StatusCode).ToString().Equals(API_LIMIT_EXCEEDED_ERROR_CODE))
                         {
                             throw new Exception(API_LIMIT_EXCEEDED_ERROR_MESSAGE);
                         }
@@ -533,6 +532,11 @@ namespace ConnectorWFMV3
                 {
                     if (attempt <= 1)
                     {
+                        // As above: the extra delay applies only to the rate-limit error and only before the single retry.
+                        if (ex.Message.Equals(API_LIMIT_EXCEEDED_ERROR_MESSAGE) && this.DelayInSecondsForWorkflowMaxThrottling > 0)
+                        {
+                            System.Threading.Thread.Sleep(this.DelayInSecondsForWorkflowMaxThrottling * 1000);
+                        }
                         GetApiXmlAsync(service_name, callback, attempt + 1);
                     }
                     else
