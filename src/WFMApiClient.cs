@@ -551,7 +551,7 @@ namespace ConnectorWFMV3
         {
             using (HttpRequestMessage request_message = new HttpRequestMessage(HttpMethod.Get, file_url))
             {
-                using (var stream = this.HttpClient.SendAsync(request_message).Result.Content.ReadAsStreamAsync().Result)
+                using (var stream = this.HttpClient.SendAsync(request_message).Result.EnsureSuccessStatusCode().Content.ReadAsStreamAsync().Result)
                 {
                     using (System.IO.Stream output = new System.IO.FileStream(filename, System.IO.FileMode.Create))
                     {
@@ -605,15 +605,15 @@ namespace ConnectorWFMV3
         /// The order matters: ampersands are escaped first. If the link rewrites ran first, their
         /// newly added &amp;lt; and &amp;gt; would not be touched by the ampersand pass anyway, but
         /// this order keeps existing entities intact. Example: "A &amp; B" becomes "A &amp;amp; B".
-        /// Only http links are rewritten, not https.
+        /// Both http and https links are rewritten.
         /// </summary>
         public static string PreprocessXml(string text)
         {
             // preprocess to deal with ampersand in company names
-            text = Regex.Replace(text, @"&(?!amp;|lt;|gt;|quot;|apos;)", "&amp;");
+            text = Regex.Replace(text, @"&(?!amp;|lt;|gt;|quot;|apos;|#[0-9]+;|#x[0-9a-fA-F]+;)", "&amp;");
             // fix mailto and http links, which are not escaped
             text = Regex.Replace(text, @"<mailto:(.*?)>", "&lt;mailto:$1&gt;");
-            text = Regex.Replace(text, @"<http://(.*?)>", "&lt;http://$1&gt;");
+            text = Regex.Replace(text, @"<(https?://.*?)>", "&lt;$1&gt;");
             return text;
         }
 

@@ -135,7 +135,7 @@ namespace ConnectorWFMV3.Tests
         }
 
         [Fact]
-        public void A_jobs_documents_are_read_and_a_documents_file_downloaded()
+        public void A_jobs_documents_are_read_and_a_documents_file_downloaded_but_no_file_for_an_error_answer()
         {
             WFMApiClient client = StubFixture.Connect(_base_url, _logger);
             XDocument documents = null;
@@ -147,6 +147,9 @@ namespace ConnectorWFMV3.Tests
             client.Download(documents.Descendants("URL").Single().Value, filename);
             Assert.Equal("Engagement letter for the annual accounts.", File.ReadAllText(filename));
             File.Delete(filename);
+
+            Assert.ThrowsAny<Exception>(() => client.Download(_base_url + "files/D9", filename));
+            Assert.False(File.Exists(filename));
         }
 
         [Fact]
