@@ -143,7 +143,7 @@ namespace ConnectorWFMV3
 
         private XDocument GetAllJobsXmlInChunks(DateTime earliest_date, DateTime latest_date)
         {
-            ThreadedRequestQueue sync = new ThreadedRequestQueue();
+            ThreadedRequestQueue request_queue = new ThreadedRequestQueue();
             XDocument main_xdocument = null;
             var responses = new ConcurrentQueue<XDocument>();
             ConnectorConfigInfo job_call_size_config_value = _connector_instance.configuration.FirstOrDefault(c => c.name == "Job Call Size");
@@ -177,13 +177,13 @@ namespace ConnectorWFMV3
                 string path = string.Format(JOBS_SERVICE_DATE_RANGE, since_date.ToString(date_format), next_date.ToString(date_format));
                 // The path is captured per iteration. Requests run in parallel and may complete in
                 // any order, so the combined Job order does not follow date order.
-                sync.Enqueue(() => this.GetApiXmlAsync(path, this_response_xml => responses.Enqueue(this_response_xml)));
+                request_queue.Enqueue(() => this.GetApiXmlAsync(path, this_response_xml => responses.Enqueue(this_response_xml)));
                 since_date = next_date.AddDays(1);
             }
             // Must finish before draining, so every callback has queued its document. Requests
             // that fail after their retry are only logged, and their chunk is left out of the
             // result.
-            sync.RunAllRequests(_logger);
+            request_queue.RunAllRequests(_logger);
 
             XDocument response_xml;
             while (responses.TryDequeue(out response_xml))
