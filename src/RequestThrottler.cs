@@ -56,10 +56,10 @@ namespace ConnectorWFMV3
                 else
                 {
                     // apply throttling
-                    int stopwatch_seconds = MAX_NUMBER_OF_REQUESTS_PER_TIME_SPAN - (int)Math.Floor(seconds_elapsed);
-                    if (stopwatch_seconds > 0)
+                    int seconds_to_wait = MAX_NUMBER_OF_REQUESTS_PER_TIME_SPAN - (int)Math.Floor(seconds_elapsed);
+                    if (seconds_to_wait > 0)
                     {
-                        System.Threading.Thread.Sleep(stopwatch_seconds * 1000);
+                        System.Threading.Thread.Sleep(seconds_to_wait * 1000);
                     }
                     // reset counter and allow request to proceed
                     this._start_of_last_minute_period = DateTime.UtcNow;
